@@ -1,0 +1,7 @@
+namespace ScrumForTeamSystem.EventService.Infrastructure.Interfaces
+{
+    public interface IDependencyResolver
+    {
+        T GetImplementationOf<T>();
+    }
+}
