@@ -77,21 +77,14 @@ namespace ScrumForTeamSystem.EventService.Services
                 throw new ArgumentNullException("ex");
             }
 
-            var message = string.Format(CultureInfo.InvariantCulture, Properties.Resources.String004, new object[] { ex.GetType().Name });
-            // The outermost stack trace is captured first because ex is overwritten by the loop
-            // below.
-            var stackTrace = ex.StackTrace;
+            // The header names the type and gives the outermost stack trace.
+            var message = string.Format(CultureInfo.InvariantCulture, Properties.Resources.String004, new object[] { ex.GetType().Name, ex.StackTrace });
 
-            // One line per exception, outermost first, after the type-name header.
+            // One line per exception, outermost first, after the header.
             while (ex != null)
             {
                 message = message + Environment.NewLine + ex.Message;
                 ex = ex.InnerException;
-            }
-
-            if (!string.IsNullOrEmpty(stackTrace))
-            {
-                message = message + Environment.NewLine + stackTrace;
             }
 
             WriteToEventLog(message, EventLogEntryType.Error);
@@ -171,7 +164,7 @@ namespace ScrumForTeamSystem.EventService.Services
                     ex = ex.InnerException;
                 }
 
-                LogMessage(Properties.Resources.String005 + displayMessage);
+                LogMessage(string.Format(CultureInfo.InvariantCulture, Properties.Resources.String005, displayMessage));
             }
         }
 
