@@ -148,7 +148,7 @@ namespace ScrumForTeamSystem.EventService.AggregationService
 
         private static string GetInferredLinkQuery(AggregateRule rule, WorkItem workItem, bool getSourceItems)
         {
-            var contextString = (rule.InferredLink.PathType == PathType.Iteration ?
+            var contextString = (rule.InferredLink.PathType == LinkPath.IterationPath ?
                 workItem.IterationPath : workItem.AreaPath);
             if (rule.InferredLink.MatchType == AggregationService.DataObjects.PathMatch.Partial)
             {

@@ -6,8 +6,6 @@ using System.Collections.ObjectModel;
 using System.ComponentModel.Composition;
 using ScrumForTeamSystem.EventService.Infrastructure;
 using ScrumForTeamSystem.EventService.Infrastructure.Interfaces;
-using ScrumForTeamSystem.EventService.Services.Interfaces;
-using ScrumForTeamSystem.EventService.Services.Events;
 
 namespace ScrumForTeamSystem.EventService.AggregationService.DataObjects
 {
