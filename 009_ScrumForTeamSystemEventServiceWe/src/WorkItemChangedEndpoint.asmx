@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" Class="ScrumForTeamSystem.EventService.WebService.WorkItemChangedEndpoint, ScrumForTeamSystem.EventService.WebService" %>
