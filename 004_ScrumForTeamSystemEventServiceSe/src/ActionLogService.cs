@@ -208,8 +208,13 @@ namespace ScrumForTeamSystem.EventService.Services
 
         private void OnRunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            // Clearing the flag lets the next logged message start a new run.
+            // Clearing the flag lets the next logged message start a new run; a message queued
+            // after the run drained the queue starts it here.
             isRunning = false;
+            if (messageQueue.Count != 0)
+            {
+                StartQueueProcessor();
+            }
         }
 
         private void EventCreatorLogEvent(object sender, ActionEventArgs e)
