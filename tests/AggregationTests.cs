@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
-using System.Xml.Serialization;
 using ScrumForTeamSystem.EventService.AggregationService;
 using ScrumForTeamSystem.EventService.Infrastructure;
 using Xunit;
@@ -97,7 +96,7 @@ public class AggregationTests
         Assert.Contains("Aggregation failed on work item '1'. Rule: Roll-up", messages);
     }
 
-    private static XDocument Run(string aggregateType, bool inferred, string items, WorkItemChangedEvent workItemChangedEvent, List<string> messages)
+    private static XDocument Run(string aggregateType, bool inferred, string items, TfsEvent notification, List<string> messages)
     {
         File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AggregationRules.xml"), $@"<ArrayOfAggregateRule xmlns='http://schemas.ScrumForTeamSystem.com/AggregationService/RulesCollection'>
   <AggregateRule>
@@ -117,7 +116,7 @@ public class AggregationTests
         var processor = new AggregationProcessor();
         processor.Message += (s, e) => messages.Add(e.EventMessage);
         processor.ExceptionMessage += (s, e) => messages.Add(e.Exception.Message);
-        processor.ProcessEvent(new TfsEvent(workItemChangedEvent, new TFSIdentity("<TeamFoundationServer url='http://localhost:8080/tfs/DefaultCollection/Services/v3.0/LocationService.asmx' />")));
+        processor.ProcessEvent(notification);
 
         return XDocument.Load(path);
     }
@@ -147,12 +146,9 @@ public class AggregationTests
         return $"<Field><ReferenceName>{referenceName}</ReferenceName><OldValue>{oldValue}</OldValue><NewValue>{newValue}</NewValue></Field>";
     }
 
-    private static WorkItemChangedEvent Event(int id, string changedStringFields, string relations = "", string type = "Task")
+    private static TfsEvent Event(int id, string changedStringFields, string relations = "", string type = "Task")
     {
-        var xml = $"<WorkItemChangedEvent><CoreFields><IntegerFields><Field><Name>ID</Name><ReferenceName>System.Id</ReferenceName><OldValue>{id}</OldValue><NewValue>{id}</NewValue></Field></IntegerFields>"
-            + $"<StringFields><Field><ReferenceName>System.WorkItemType</ReferenceName><OldValue>{type}</OldValue><NewValue>{type}</NewValue></Field></StringFields></CoreFields>"
-            + $"<ChangedFields><IntegerFields /><StringFields>{changedStringFields}</StringFields></ChangedFields>{relations}</WorkItemChangedEvent>";
-        return (WorkItemChangedEvent)new XmlSerializer(typeof(WorkItemChangedEvent)).Deserialize(new StringReader(xml));
+        return StandInStore.Notification(id, type, changedStringFields, relations);
     }
 
     private static string Value(XDocument state, int id, string field)

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
-using System.Xml.Serialization;
-using ScrumForTeamSystem.EventService.Infrastructure;
 using ScrumForTeamSystem.EventService.TransitionService;
 using Xunit;
 
@@ -150,19 +148,13 @@ public class TransitionTests
     </WorkItem>
   </Collection>
 </TfsServer>");
-        var eventXml = "<WorkItemChangedEvent><CoreFields>" +
-            "<IntegerFields><Field><Name>ID</Name><ReferenceName>System.Id</ReferenceName><OldValue>2</OldValue><NewValue>2</NewValue></Field></IntegerFields>" +
-            "<StringFields><Field><ReferenceName>System.WorkItemType</ReferenceName><OldValue>Task</OldValue><NewValue>Task</NewValue></Field></StringFields>" +
-            $"</CoreFields><ChangedFields><IntegerFields /><StringFields>{changedStringFields}</StringFields></ChangedFields>{relations}</WorkItemChangedEvent>";
         var messages = new List<string>();
         var errors = new List<Exception>();
         var processor = new TransitionProcessor();
         processor.Message += (s, e) => messages.Add(e.EventMessage);
         processor.ExceptionMessage += (s, e) => errors.Add(e.Exception);
 
-        processor.ProcessEvent(new TfsEvent(
-            new XmlSerializer(typeof(WorkItemChangedEvent)).Deserialize(new StringReader(eventXml)),
-            new TFSIdentity("<TeamFoundationServer url=\"http://localhost:8080/tfs/DefaultCollection/Services/v3.0/LocationService.asmx\" />")));
+        processor.ProcessEvent(StandInStore.Notification(2, "Task", changedStringFields, relations));
 
         return (XDocument.Load(path), messages, errors);
     }
