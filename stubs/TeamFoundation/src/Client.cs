@@ -57,7 +57,7 @@ namespace Microsoft.TeamFoundation.Client
                     }
                 }
 
-                throw new ArgumentException("TF30063: No project collection with id " + id + ".");
+                throw new ArgumentException("No collection with id " + id + ".");
             });
             return new TfsTeamProjectCollection(new Uri(url)) { configurationServer = this };
         }

@@ -28,7 +28,7 @@ namespace Microsoft.TeamFoundation
                 var path = Environment.GetEnvironmentVariable("TFS_STANDIN_STORE");
                 if (string.IsNullOrEmpty(path) || !File.Exists(path))
                 {
-                    throw new WebException("TF31002: Unable to connect to " + url + " (no state file at TFS_STANDIN_STORE).");
+                    throw new WebException("No server at " + url + ": TFS_STANDIN_STORE names no state file.");
                 }
 
                 var document = XDocument.Load(path);
@@ -39,7 +39,7 @@ namespace Microsoft.TeamFoundation
                     : SameUrl(url, serverUrl) ? server : null;
                 if (element == null)
                 {
-                    throw new WebException("TF31002: Unable to connect to " + url + ".");
+                    throw new WebException("No server at " + url + " in the state file.");
                 }
 
                 var result = use(element);

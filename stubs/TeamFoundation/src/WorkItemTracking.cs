@@ -23,7 +23,7 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
                 .Where(w => (int)w.Attribute("id") == id).Select(w => new WorkItem(this, w)).FirstOrDefault());
             if (item == null)
             {
-                throw new ArgumentException("TF26198: The work item does not exist, or you do not have permission to access it.", "id");
+                throw new ArgumentException("No work item " + id + " in " + this.CollectionUrl + ".", "id");
             }
 
             return item;
@@ -145,7 +145,7 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
                 var field = this.FirstOrDefault(f => string.Equals(f.ReferenceName, referenceName, StringComparison.OrdinalIgnoreCase));
                 if (field == null)
                 {
-                    throw new KeyNotFoundException("TF26027: The field '" + referenceName + "' does not exist on this work item.");
+                    throw new KeyNotFoundException("No field " + referenceName + " on this work item.");
                 }
 
                 return field;
@@ -307,7 +307,7 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
             var statement = Statement.Match(wiql);
             if (!statement.Success)
             {
-                throw new ArgumentException("TF51006: The query statement is not valid WIQL: " + wiql, "wiql");
+                throw new ArgumentException("Query not understood: " + wiql, "wiql");
             }
 
             var tests = new List<Func<XElement, bool>>();
@@ -318,7 +318,7 @@ namespace Microsoft.TeamFoundation.WorkItemTracking.Client
                 var condition = Condition.Match(where.Value, at);
                 if (!condition.Success)
                 {
-                    throw new ArgumentException("TF51006: The query statement is not valid WIQL near: " + where.Value.Substring(at), "wiql");
+                    throw new ArgumentException("Query not understood at: " + where.Value.Substring(at), "wiql");
                 }
 
                 tests.Add(Test(
