@@ -2,9 +2,11 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Threading.Tasks;
 using ScrumForTeamSystem.EventService.Infrastructure;
 using ScrumForTeamSystem.EventService.Infrastructure.Interfaces;
 using ScrumForTeamSystem.EventService.Services;
@@ -125,6 +127,39 @@ public class EventServicesTests : IDisposable
         Assert.Equal(2, lines.Length);
         Assert.Matches(Timestamp + ".*first$", lines[0]);
         Assert.Matches(Timestamp + ".*second$", lines[1]);
+        File.Delete(path);
+    }
+
+    [Fact]
+    public void MessagesLoggedFromSeveralThreadsAtOnceAllReachTheLogFile()
+    {
+        var path = Path.GetTempFileName();
+        SetLogFilePath(path);
+        var log = DependencyResolver.GetImplementation<IActionLoggingService>();
+
+        // Four threads log at once, as the endpoint's requests and the worker do.
+        var start = new ManualResetEventSlim();
+        var loggers = Enumerable.Range(0, 4).Select(t => Task.Factory.StartNew(
+            () =>
+            {
+                start.Wait();
+                for (var i = t; i < 20000; i += 4)
+                {
+                    log.LogEventMessage("message " + i);
+                }
+            },
+            TaskCreationOptions.LongRunning)).ToArray();
+        start.Set();
+        Task.WaitAll(loggers);
+
+        var written = 0;
+        for (var i = 0; i < 50 && written < 20000; i++)
+        {
+            written = ReadLog(path, "message").Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries)
+                .Where(l => l.Contains("message ")).Select(l => l.Substring(l.LastIndexOf(' ') + 1)).Distinct().Count();
+        }
+
+        Assert.Equal(20000, written);
         File.Delete(path);
     }
 

@@ -125,11 +125,14 @@ namespace ScrumForTeamSystem.EventService.Services
             using (StreamWriter log = new StreamWriter(Properties.Settings.Default.LogFilePath, true))
             {
                 // Drains everything queued so far in one open of the file, one timestamped line
-                // per message.
-                while (messageQueue.Count != 0)
+                // per message; the queue is locked meanwhile, as other threads log into it.
+                lock (messageQueue)
                 {
-                    string message = messageQueue.Dequeue();
-                    log.WriteLine(DateTime.Now.ToString(Properties.Settings.Default.LogFileDateTimeFormat, CultureInfo.InvariantCulture) + Properties.Resources.String001 + message);
+                    while (messageQueue.Count != 0)
+                    {
+                        string message = messageQueue.Dequeue();
+                        log.WriteLine(DateTime.Now.ToString(Properties.Settings.Default.LogFileDateTimeFormat, CultureInfo.InvariantCulture) + Properties.Resources.String001 + message);
+                    }
                 }
             }
         }
@@ -177,9 +180,12 @@ namespace ScrumForTeamSystem.EventService.Services
                 return;
             }
 
-            messageQueue.Enqueue(message);
+            lock (messageQueue)
+            {
+                messageQueue.Enqueue(message);
 
-            StartQueueProcessor();
+                StartQueueProcessor();
+            }
         }
 
         private void StartQueueProcessor()
@@ -208,12 +214,23 @@ namespace ScrumForTeamSystem.EventService.Services
 
         private void OnRunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            // Clearing the flag lets the next logged message start a new run; a message queued
-            // after the run drained the queue starts it here.
-            isRunning = false;
-            if (messageQueue.Count != 0)
+            lock (messageQueue)
             {
-                StartQueueProcessor();
+                // A run that failed to write the file is reported while the flag still holds, so a
+                // report that falls back to the file waits for the next message with the rest of
+                // the queue instead of failing again at once.
+                if (e.Error != null)
+                {
+                    WriteToEventLog(e.Error);
+                }
+
+                // Clearing the flag lets the next logged message start a new run; a message queued
+                // after the run drained the queue starts it here.
+                isRunning = false;
+                if (e.Error == null && messageQueue.Count != 0)
+                {
+                    StartQueueProcessor();
+                }
             }
         }
 

@@ -55,10 +55,8 @@ namespace ScrumForTeamSystem.EventService.Services
             // one handler attached reports nothing here.
             if (!IsSubscribbed) return;
 
-            // event message
-            var message = new ActionEventArgs(String.Format(CultureInfo.CurrentUICulture, "Object of type '{0}' added to cache under id '{1}'", item.GetType().FullName, cacheId));
-            // A null item passes the Add call but would fail here on GetType when the service is
-            // subscribed.
+            // event message; a null item is named by its declared type.
+            var message = new ActionEventArgs(String.Format(CultureInfo.CurrentUICulture, "Object of type '{0}' added to cache under id '{1}'", (item == null ? typeof(T) : item.GetType()).FullName, cacheId));
             Message(this, message);
         }
 
@@ -133,8 +131,9 @@ namespace ScrumForTeamSystem.EventService.Services
         {
             if (type == null) throw new ArgumentNullException("type");
 
-            // A stored null makes GetType throw a NullReferenceException here.
-            return ContainsKey(cacheId) && type.IsAssignableFrom(((object)cacheManager[cacheId]).GetType());
+            // A stored null passes for any type; the cast in GetCachedItem then fails only for
+            // value types.
+            return ContainsKey(cacheId) && (cacheManager[cacheId] == null || type.IsAssignableFrom(((object)cacheManager[cacheId]).GetType()));
         }
 
         #endregion

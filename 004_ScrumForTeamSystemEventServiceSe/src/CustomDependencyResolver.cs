@@ -100,7 +100,7 @@ namespace ScrumForTeamSystem.EventService.Services
             }
             catch (ServiceException exception)
             {
-                actionLoggingService.LogEventMessage(Resources.String007);
+                actionLoggingService.LogEventMessage(String.Format(CultureInfo.InvariantCulture, Resources.String007, exception.Message));
                 actionLoggingService.WriteToEventLog(exception);
             }
 

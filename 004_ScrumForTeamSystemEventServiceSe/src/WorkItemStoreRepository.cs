@@ -76,7 +76,7 @@ namespace ScrumForTeamSystem.EventService.Services
             catch (Exception ex)
             {
                 var serviceException = new ServiceException("Work Item Store Repository", ex);
-                if (IsSubscribed)
+                if (ExceptionMessage != null)
                 {
                     // When someone listens, the failure is reported instead of thrown, and
                     // execution continues with no provider, so the method returns null.
