@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Xml.Linq;
 using ScrumForTeamSystem.EventService.TransitionService;
 using Xunit;
@@ -56,6 +58,24 @@ public class TransitionTests
         Assert.Equal(expected, Field(result.State, 2, RemainingWork));
     }
 
+    [Fact]
+    public void ExpressionConstant_KeepsItsDecimalPointUnderACommaCulture()
+    {
+        var culture = Thread.CurrentThread.CurrentCulture;
+        Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            var result = Process(Rule("Task", "To Do", "Self", "*", Replace(RemainingWork, "Expression", RemainingWork + " * 0.5")), "Committed", TaskStarted);
+
+            Assert.Empty(result.Errors);
+            Assert.Equal("2.5", Field(result.State, 2, RemainingWork));
+        }
+        finally
+        {
+            Thread.CurrentThread.CurrentCulture = culture;
+        }
+    }
+
     [Theory]
     [InlineData(RemainingWork + " +")]
     [InlineData(RemainingWork + " % 2")]
@@ -88,14 +108,18 @@ public class TransitionTests
         Assert.Equal(expected == backlogItemState, History(result.State, 1) == null);
     }
 
-    [Fact]
-    public void LinkChange_SynchronisesTheLinkedItem()
+    // Task 3, linked first, is passed over whether its state is To Do or empty.
+    [Theory]
+    [InlineData("To Do")]
+    [InlineData("")]
+    public void LinkChange_SynchronisesTheLinkedItem(string task3State)
     {
         var result = Process(
             Rule("Product Backlog Item", "To Do", "LinkedItem", "Committed", Replace("System.State", "Specified", "In Progress")),
             "Committed",
             string.Empty,
-            "<AddedRelations><AddedRelation><WorkItemId>1</WorkItemId></AddedRelation></AddedRelations>");
+            "<AddedRelations><AddedRelation><WorkItemId>1</WorkItemId></AddedRelation></AddedRelations>",
+            task3State);
 
         Assert.Empty(result.Errors);
         Assert.Equal("In Progress", Field(result.State, 1, "System.State"));
@@ -120,10 +144,10 @@ public class TransitionTests
     }
 
     /// <summary>
-    /// Writes the rules and a state with backlog item 1 over tasks 2 (In Progress) and 3 (To Do),
+    /// Writes the rules and a state with backlog item 1 over tasks 2 (In Progress) and 3 (To Do unless given),
     /// sends an event for task 2 to a new processor and gives the state it leaves.
     /// </summary>
-    private static (XDocument State, List<string> Messages, List<Exception> Errors) Process(string rules, string backlogItemState, string changedStringFields, string relations = "")
+    private static (XDocument State, List<string> Messages, List<Exception> Errors) Process(string rules, string backlogItemState, string changedStringFields, string relations = "", string task3State = "To Do")
     {
         File.WriteAllText(
             Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TransitionRules.xml"),
@@ -143,7 +167,7 @@ public class TransitionTests
       <Link type=""System.LinkTypes.Hierarchy"" forward=""false"" target=""1"" />
     </WorkItem>
     <WorkItem id=""3"" type=""Task"">
-      <Field name=""System.State"">To Do</Field>
+      <Field name=""System.State"">{task3State}</Field>
       <Link type=""System.LinkTypes.Hierarchy"" forward=""false"" target=""1"" />
     </WorkItem>
   </Collection>

@@ -60,9 +60,9 @@ namespace ScrumForTeamSystem.EventService.TransitionService
                 throw new ArgumentNullException(expressionValue);
             }
             Func<WorkItem, object> result;
-            // The place count is part of the key, so "A + B" with 2 places and "A + B" with none
-            // get separate delegates; a null count appends nothing.
-            var key = string.Concat(trimmedExpression, decimalPlaces);
+            // The place count is part of the key after a '#', so "A + B" with 2 places and "A + B"
+            // with none get separate delegates, and "A + 1" with 2 places is not "A + 12".
+            var key = string.Concat(trimmedExpression, "#", decimalPlaces);
             if (expressions.TryGetValue(key, out result))
             {
                 return result;
@@ -131,9 +131,10 @@ namespace ScrumForTeamSystem.EventService.TransitionService
                 else
                 {
                     double value;
-                    // A token that parses as a number under the current culture becomes a
-                    // constant; anything else is read as a field name at evaluation time.
-                    if (double.TryParse(element, out value))
+                    // A token that parses as a number, written with the invariant culture as the
+                    // rules files are, becomes a constant; anything else is read as a field name
+                    // at evaluation time.
+                    if (double.TryParse(element, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out value))
                     {
                         values.Add(w => value);
                     }

@@ -26,14 +26,14 @@ namespace ScrumForTeamSystem.EventService.TransitionService
             foreach (var transitionRule in rules)
             {
                 // A linked item qualifies when it has the rule's transition field and that field
-                // equals the "To" value; "*" accepts any value.
+                // equals the "To" value; "*" accepts any value, and an empty field matches no other.
                 Func<WorkItem, bool> linkedWorkItemPredicate =
 
                     // ReSharper disable UseObjectOrCollectionInitializer
                     w => w.Fields.OfType<Field>().Any(
                              f =>
                                  f.ReferenceName.Equals(transitionRule.Transition.Field) &&
-                                 (transitionRule.Transition.To.Equals("*") || f.Value.Equals(transitionRule.Transition.To)));
+                                 (transitionRule.Transition.To.Equals("*") || Equals(f.Value, transitionRule.Transition.To)));
 
                 // ReSharper restore UseObjectOrCollectionInitializer
 
