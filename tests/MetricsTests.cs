@@ -42,6 +42,8 @@ public class MetricsTests
     [Theory]
     [InlineData(TrendType.LinearRegression, "9,8,4,,", "9,6.5,4,1.5,-1")] // line is 4.5 at the last point, data 4
     [InlineData(TrendType.ThreeDayMovingAverage, "14,8,2,2,,", "null,null,6,2,-2,-6")] // trend 4 at the last point, data 2
+    [InlineData(TrendType.ThreeDayMovingAverage, "10,8,,", "null,null,null,null")] // no trend at the last point yet
+    [InlineData(TrendType.FiveDayMovingAverage, ",,,,,", "null,null,null,null,null,null")] // no point at all
     public void Adjustment_ShiftsTheTrendThroughTheLastPoint(TrendType trendType, string burndown, string expected)
     {
         AssertValues(expected, Trend(trendType, true, burndown));

@@ -49,8 +49,8 @@ namespace ScrumForTeamSystem.Metrics
             }
 
             // Shifts the whole trend so it passes through the last known point, e.g. trend 12 and
-            // data 10 give an adjustment of 2.
-            this.Adjustment = this.IsAdjusted ? (double)this.Trend[lastIndex] - (double)this.Data[lastIndex] : 0;
+            // data 10 give an adjustment of 2; with no point or no trend there yet, nothing shifts.
+            this.Adjustment = this.IsAdjusted && lastIndex >= 0 ? (this.Trend[lastIndex] - this.Data[lastIndex]) ?? 0 : 0;
         }
 
         protected virtual double? CalculateAverage(int index)
