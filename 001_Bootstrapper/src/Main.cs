@@ -41,8 +41,8 @@ namespace Bootstrapper
     {
         /// <summary>
         /// Copies the named manifest resource of the executing assembly to Filename, replacing any
-        /// existing file. Throws if the resource is missing, and wraps write errors with both
-        /// names.
+        /// existing file. Throws if the resource is missing, and wraps errors creating or writing
+        /// the file with both names.
         /// </summary>
         internal static void ExtractEmbeddedResources(string ResourceName, string Filename)
         {
@@ -54,10 +54,11 @@ namespace Bootstrapper
             }
             else
             {
-                FileStream FormParameter = new FileStream(Filename, FileMode.Create);
+                FileStream FormParameter = null;
                 // Write out resource to file
                 try
                 {
+                    FormParameter = new FileStream(Filename, FileMode.Create);
                     int b = 0;
                     // ReadByte returns -1 only at end of stream, which ends the copy.
                     do
@@ -74,8 +75,15 @@ namespace Bootstrapper
                 {
                     throw new Exception(string.Format("Unexpected error whilst writing resource '{0}' to the file '{1}'.", ResourceName, Filename), Ex);
                 }
-                EmbeddedResource.Close();
-                FormParameter.Close();
+                finally
+                {
+                    // Both streams are closed whether or not the copy succeeded, so no file is left locked.
+                    EmbeddedResource.Close();
+                    if (FormParameter != null)
+                    {
+                        FormParameter.Close();
+                    }
+                }
             }
         }
     }
