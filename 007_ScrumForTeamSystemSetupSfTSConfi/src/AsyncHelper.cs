@@ -67,11 +67,11 @@ namespace ScrumForTeamSystem.Setup.SfTSConfigatorUI
             };
             RunWorkerCompletedEventHandler onCompleted = (s, e) =>
             {
-                // An error is swallowed when failedCallback is null and then falls through to
-                // successCallback.
-                if (e.Error != null && failedCallback != null)
+                // An error goes to failedCallback, if any, and never on to successCallback.
+                if (e.Error != null)
                 {
-                    failedCallback(e.Error);
+                    if (failedCallback != null)
+                        failedCallback(e.Error);
                     return;
                 }
 
